@@ -73,6 +73,7 @@ public static class AuthenticationServiceCollectionExtensions
         services.TryAddSingleton(TimeProvider.System);
         services.AddIdentityCore<IdentityUserEntity>().AddSignInManager();
         services.TryAddScoped<IUserStore<IdentityUserEntity>, CoreIdentityPasskeyStore>();
+        services.TryAddScoped<IUserPasskeyStore<IdentityUserEntity>, CoreIdentityPasskeyStore>();
         services.TryAddScoped<IPasskeyHandler<IdentityUserEntity>, PasskeyHandler<IdentityUserEntity>>();
         services.TryAddScoped<ICorePasskeyService, CorePasskeyService>();
 

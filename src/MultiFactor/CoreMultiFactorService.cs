@@ -373,9 +373,9 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
                 FailedAttempts = user.SecondFactorFailedAttemptCount
             }, now);
             await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
-            // Locked takes precedence over the other statuses. An empty code reports MissingCode
+            // Locked takes precedence over the other statuses. An empty code reports InvalidFormat
             // but has still been counted as a failure above.
-            return Invalid(locked ? CoreMultiFactorChallengeValidationStatus.Locked : normalizedCode.Length == 0 ? CoreMultiFactorChallengeValidationStatus.MissingCode : CoreMultiFactorChallengeValidationStatus.InvalidCode);
+            return Invalid(locked ? CoreMultiFactorChallengeValidationStatus.Locked : normalizedCode.Length == 0 ? CoreMultiFactorChallengeValidationStatus.InvalidFormat : CoreMultiFactorChallengeValidationStatus.Invalid);
         }
 
         // Marking the challenge used makes the token single-use; any later validation returns
@@ -442,14 +442,14 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         var options = GetValidatedOptions();
 
         // The cooldown is clamped to 30..600 seconds after the last send. Example: sent at
-        // 12:00:00 with 60 configured, a resend at 12:00:45 returns Cooldown with 12:01:00 as the
+        // 12:00:00 with 60 configured, a resend at 12:00:45 returns Throttled with 12:01:00 as the
         // next send time.
         var nextSendAt = AsUtcOffset(challenge.LastSentAtUtc ?? challenge.CreatedAtUtc).AddSeconds(Clamp(options.ResendIntervalSeconds, 30, 600));
         if (nextSendAt > now)
         {
-            // A Cooldown result keeps the token and hint but carries no code or address, so the
+            // A Throttled result keeps the token and hint but carries no code or address, so the
             // caller has nothing to send.
-            return new(CoreMultiFactorChallengeIssueStatus.Cooldown, transactionToken, challenge.MethodKind, null, null, challenge.DeliveryAddressHint, AsUtcOffset(challenge.ExpiresAtUtc), nextSendAt, new[] { challenge.MethodKind });
+            return new(CoreMultiFactorChallengeIssueStatus.Throttled, transactionToken, challenge.MethodKind, null, null, challenge.DeliveryAddressHint, AsUtcOffset(challenge.ExpiresAtUtc), nextSendAt, new[] { challenge.MethodKind });
         }
 
         var user = await db.IdentityUsers.FirstOrDefaultAsync(
