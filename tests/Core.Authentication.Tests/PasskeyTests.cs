@@ -17,7 +17,7 @@ public sealed class PasskeyTests : IDisposable
     [Fact]
     public async Task RegisterThenSignIn()
     {
-        var user = await AddUserAsync();
+        var user = await _host.AddUserAsync();
         var passkeys = _host.Get<ICorePasskeyService>();
         var challenge = await passkeys.BeginRegistrationAsync(new DefaultHttpContext(), user);
         var credentialJson = _authenticator.CreateCredential(challenge.PublicKeyOptionsJson, Origin);
@@ -27,14 +27,5 @@ public sealed class PasskeyTests : IDisposable
         var assertion = await passkeys.BeginAssertionAsync(new DefaultHttpContext());
         var signedIn = await passkeys.CompleteAssertionAsync(new DefaultHttpContext(), assertion.TransactionToken, _authenticator.GetAssertion(assertion.PublicKeyOptionsJson, Origin));
         Assert.True(signedIn.Succeeded, signedIn.Error);
-    }
-
-    private async Task<IdentityUserEntity> AddUserAsync()
-    {
-        var user = new IdentityUserEntity { UserUid = Guid.CreateVersion7(), TenantUid = Guid.CreateVersion7(), EmailAddress = "ada@example.com", IsActive = true };
-        var db = _host.Get<CoreDbContext>();
-        db.IdentityUsers.Add(user);
-        await db.SaveChangesAsync();
-        return user;
     }
 }

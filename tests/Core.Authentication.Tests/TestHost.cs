@@ -1,7 +1,9 @@
 using Core.Logging;
 using Core.Persistence;
+using Core.Persistence.Entities;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Time.Testing;
@@ -39,7 +41,7 @@ internal sealed class TestHost : IDisposable
         var services = new ServiceCollection();
         services.AddSingleton<IConfiguration>(Configuration);
         services.AddLogging();
-        services.AddDbContext<CoreDbContext>(options => options.UseSqlite(_connection));
+        services.AddDbContext<CoreDbContext>((provider, options) => options.UseSqlite(_connection).AddInterceptors(provider.GetServices<IInterceptor>()));
         services.AddSingleton<ICoreLoggerFactory, CoreLoggerFactory>();
         services.AddSingleton<TimeProvider>(Clock);
         configure?.Invoke(services);
@@ -63,6 +65,25 @@ internal sealed class TestHost : IDisposable
         var scope = Services.CreateScope();
         _scopes.Add(scope);
         return scope.ServiceProvider.GetRequiredService<T>();
+    }
+
+    /// <summary>
+    /// Stores an active user of a new tenant.
+    /// </summary>
+    public async Task<IdentityUserEntity> AddUserAsync(string? email = "ada@example.com", bool isActive = true)
+    {
+        var user = new IdentityUserEntity
+        {
+            UserUid = Guid.CreateVersion7(),
+            TenantUid = Guid.CreateVersion7(),
+            EmailAddress = email,
+            UserType = "member",
+            IsActive = isActive,
+        };
+        var db = Get<CoreDbContext>();
+        db.IdentityUsers.Add(user);
+        await db.SaveChangesAsync();
+        return user;
     }
 
     public void Dispose()
