@@ -48,7 +48,7 @@ public class SsoService : ISsoService
             }
         }
 
-        return MicrosoftEntraOidcSettingsResolver.IsHostConfigured(_configuration);
+        return MicrosoftEntraOidcSettingsResolver.IsHostConfigured(_configuration) && IsUserTypeAllowedForPlatformEntra(userType);
     }
 
     public async Task<List<SsoProviderInfo>> GetEnabledProvidersAsync(Uuid7 tenantId, string userType)
