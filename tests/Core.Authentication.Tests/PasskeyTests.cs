@@ -72,7 +72,7 @@ public sealed class PasskeyTests : IDisposable
         Assert.True(result.Succeeded, result.Error);
         Assert.Equal(user.UserUid, result.User!.UserUid);
         var stored = Assert.Single(await Passkeys.ListAsync(user.UserUid));
-        Assert.Equal(1, stored.SignCount);
+        Assert.Equal((1L, "Laptop"), (stored.SignCount, stored.Name));
         Assert.NotNull(stored.LastUsedAtUtc);
     }
 

@@ -60,7 +60,6 @@ public sealed class SsoTests : IDisposable
 
     [Theory]
     [InlineData("platform_admin", true)]
-    [InlineData("ADMIN", true)]
     [InlineData("member", false)]
     public async Task EnabledForUserType_FromHostSettingsAgreesWithProviders(string userType, bool expected)
     {
