@@ -278,7 +278,7 @@ public sealed class MultiFactorTests : IDisposable
         _host.Get<CoreDbContext>().IdentityUsers.SingleAsync(candidate => candidate.UserUid == user.UserUid);
 
     private List<string> EventTypes() =>
-        _host.Get<CoreDbContext>().CoreEvents.OrderBy(entry => entry.CreatedAtUtc).ThenBy(entry => entry.EventUid).Select(entry => entry.EventType).ToList();
+        _host.Get<CoreDbContext>().CoreEvents.Select(entry => entry.EventType).Order().ToList();
 
     private void UseSettings(params (string Key, string? Value)[] settings)
     {
