@@ -1,5 +1,3 @@
-using System.Data.Common;
-using System.Text.RegularExpressions;
 using Core.Authentication.MultiFactor;
 using Core.Persistence;
 using Core.Persistence.Entities;
