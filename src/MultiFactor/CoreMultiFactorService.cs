@@ -464,10 +464,10 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         IdentityMultiFactorMethodEntity? method = null;
         if (challenge.MethodUid.HasValue)
         {
-            method = await db.IdentityMultiFactorMethods.FirstOrDefaultAsync(candidate => candidate.MethodUid == challenge.MethodUid, cancellationToken).ConfigureAwait(false);
+            method = await db.IdentityMultiFactorMethods.FirstOrDefaultAsync(candidate => candidate.MethodUid == challenge.MethodUid && candidate.DisabledAtUtc == null, cancellationToken).ConfigureAwait(false);
         }
         // The address is read fresh from the user or method row, so a changed email or number is
-        // used for the resend.
+        // used for the resend, and a method disabled since the issue leaves nothing to send.
         var deliveryAddress = challenge.MethodKind == "email_code" ? user.EmailAddress : method?.DeliveryAddress;
         if (string.IsNullOrWhiteSpace(deliveryAddress)) return CoreMultiFactorChallengeIssueResult.Unavailable();
         var replacementCode = GenerateNumericCode();
