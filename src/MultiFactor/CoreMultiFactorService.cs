@@ -38,9 +38,9 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     /// Every public method queues its entity changes and audit rows on this context and commits
     /// them with one SaveChangesAsync, so state and events are written together.
     /// </summary>
-    private CoreDbContext db;
-    private IConfiguration configuration;
-    private TimeProvider clock;
+    private readonly CoreDbContext _db;
+    private readonly IConfiguration _configuration;
+    private readonly TimeProvider _timeProvider;
     /// <summary>
     /// Stamped on each challenge issued here and mixed into the code HMAC, so a hash made for
     /// another purpose never matches a password sign-in challenge.
@@ -61,9 +61,9 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         IDataProtectionProvider dataProtectionProvider,
         TimeProvider timeProvider)
     {
-        this.db = db;
-        this.configuration = configuration;
-        clock = timeProvider;
+        _db = db;
+        _configuration = configuration;
+        _timeProvider = timeProvider;
         _totpSecretProtector = dataProtectionProvider.CreateProtector("Core.Authentication.MultiFactor.TotpSecret.v1");
     }
 
@@ -71,7 +71,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     /// Reads only the Enabled flag. GetValidatedOptions enforces RequireForPassword and the HMAC
     /// key length when a challenge is issued or checked.
     /// </summary>
-    public bool IsEnabled => configuration.GetValue<bool>("Authentication:MultiFactor:Enabled");
+    public bool IsEnabled => _configuration.GetValue<bool>("Authentication:MultiFactor:Enabled");
 
     public async Task<CoreMultiFactorChallengeIssueResult> IssuePasswordChallengeAsync(
         IdentityUserEntity user,
@@ -92,13 +92,13 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         // Throws when password challenges are off or the HMAC key is shorter than 32 characters,
         // before any database work.
         var options = GetValidatedOptions();
-        var now = clock.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // A lockout set by ValidateChallengeAsync also blocks issuing, so a locked user cannot
         // obtain fresh codes. The block is audited and the lock end is returned.
         if (user.SecondFactorLockedUntilUtc.HasValue && AsUtcOffset(user.SecondFactorLockedUntilUtc.Value) > now)
         {
             AddAudit(user, tenantUid, productCode, "auth.mfa.challenge_blocked", new { Reason = "account_locked", Until = user.SecondFactorLockedUntilUtc.Value }, now);
-            await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             return new(
                 CoreMultiFactorChallengeIssueStatus.Locked,
                 null,
@@ -113,7 +113,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
 
         // Only enabled, verified and not disabled methods in this tenant count. Pending
         // authenticator rows left by BeginTotpEnrollmentAsync are excluded.
-        var methods = await db.IdentityMultiFactorMethods
+        var methods = await _db.IdentityMultiFactorMethods
             .Where(method => method.UserUid == user.UserUid && method.TenantUid == tenantUid && method.IsEnabled && method.IsVerified && method.DisabledAtUtc == null)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
 
@@ -135,7 +135,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         }
         // Recovery codes are offered only while at least one unused, unrevoked code exists for
         // this user and tenant.
-        if (options.RecoveryCodesEnabled && await db.IdentityRecoveryCodes.AnyAsync(
+        if (options.RecoveryCodesEnabled && await _db.IdentityRecoveryCodes.AnyAsync(
             code => code.UserUid == user.UserUid && code.TenantUid == tenantUid && code.UsedAtUtc == null && code.RevokedAtUtc == null,
             cancellationToken).ConfigureAwait(false))
         {
@@ -148,7 +148,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         if (selected == null)
         {
             AddAudit(user, tenantUid, productCode, "auth.mfa.challenge_blocked", new { Reason = "no_factor_available" }, now);
-            await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             return CoreMultiFactorChallengeIssueResult.Unavailable();
         }
 
@@ -186,7 +186,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         // Every open password challenge for this user and tenant is marked superseded, so only the
         // newest token can succeed. Older tokens then read as Replayed in ValidateChallengeAsync
         // and Unavailable on resend.
-        var priorChallenges = await db.IdentityMultiFactorChallenges
+        var priorChallenges = await _db.IdentityMultiFactorChallenges
             .Where(candidate => candidate.UserUid == user.UserUid
                 && candidate.TenantUid == tenantUid
                 && candidate.Purpose == PasswordSignInPurpose
@@ -221,7 +221,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             ExpiresAtUtc = expiresAt.UtcDateTime,
             ConcurrencyToken = Guid.NewGuid()
         };
-        db.IdentityMultiFactorChallenges.Add(challenge);
+        _db.IdentityMultiFactorChallenges.Add(challenge);
 
         AddAudit(user, tenantUid, productCode, "auth.mfa.challenge_issued", new
         {
@@ -231,7 +231,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         }, now);
 
         // One save commits the superseded rows, the new challenge and the audit event together.
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         // The plain code is not stored anywhere, so this result holds the only copy to send.
         return new(
             CoreMultiFactorChallengeIssueStatus.Issued,
@@ -262,10 +262,10 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     {
         // Blank tokens return NotFound without a database read and are not counted as a failure.
         if (string.IsNullOrWhiteSpace(transactionToken)) return Invalid(CoreMultiFactorChallengeValidationStatus.NotFound);
-        var now = clock.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         var tokenHash = HashTransactionToken(transactionToken);
 
-        var challenge = await db.IdentityMultiFactorChallenges
+        var challenge = await _db.IdentityMultiFactorChallenges
             .FirstOrDefaultAsync(candidate => candidate.TransactionTokenHash == tokenHash, cancellationToken)
             .ConfigureAwait(false);
         if (challenge == null) return Invalid(CoreMultiFactorChallengeValidationStatus.NotFound);
@@ -274,7 +274,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         if (challenge.UsedAtUtc.HasValue || challenge.SupersededAtUtc.HasValue) return Invalid(CoreMultiFactorChallengeValidationStatus.Replayed);
         if (AsUtcOffset(challenge.ExpiresAtUtc) <= now) return Invalid(CoreMultiFactorChallengeValidationStatus.Expired);
 
-        var user = await db.IdentityUsers
+        var user = await _db.IdentityUsers
             .FirstOrDefaultAsync(candidate => candidate.UserUid == challenge.UserUid && candidate.IsActive, cancellationToken)
             .ConfigureAwait(false);
         // A user deactivated since the challenge was issued makes the challenge read as NotFound.
@@ -305,7 +305,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         {
             // Reloads the method recorded at issue, which must still be enabled and verified, so
             // disabling it after issue makes the challenge fail.
-            method = await db.IdentityMultiFactorMethods.FirstOrDefaultAsync(
+            method = await _db.IdentityMultiFactorMethods.FirstOrDefaultAsync(
                 candidate => candidate.MethodUid == challenge.MethodUid
                     && candidate.UserUid == user.UserUid
                     && candidate.IsEnabled
@@ -336,7 +336,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             // purpose, matching how RegenerateRecoveryCodesAsync hashed them. Normalising makes
             // entry case-insensitive and ignores the dash.
             var recoveryHash = HashLowEntropySecret(user.UserUid, challenge.TenantUid, "recovery_code", "recovery_code", normalizedCode);
-            recoveryCode = await db.IdentityRecoveryCodes.FirstOrDefaultAsync(
+            recoveryCode = await _db.IdentityRecoveryCodes.FirstOrDefaultAsync(
                 candidate => candidate.UserUid == user.UserUid
                     && candidate.TenantUid == challenge.TenantUid
                     && candidate.CodeHash == recoveryHash
@@ -372,7 +372,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
                 Reason = locked ? "locked" : "invalid",
                 FailedAttempts = user.SecondFactorFailedAttemptCount
             }, now);
-            await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
             // Locked takes precedence over the other statuses. An empty code reports InvalidFormat
             // but has still been counted as a failure above.
             return Invalid(locked ? CoreMultiFactorChallengeValidationStatus.Locked : normalizedCode.Length == 0 ? CoreMultiFactorChallengeValidationStatus.InvalidFormat : CoreMultiFactorChallengeValidationStatus.Invalid);
@@ -406,7 +406,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         // is reported as Replayed and its changes are not committed.
         try
         {
-            await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+            await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (DbUpdateConcurrencyException)
         {
@@ -429,8 +429,8 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     public async Task<CoreMultiFactorChallengeIssueResult> ResendChallengeAsync(string transactionToken, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(transactionToken)) return CoreMultiFactorChallengeIssueResult.Unavailable();
-        var now = clock.GetUtcNow();
-        var challenge = await db.IdentityMultiFactorChallenges.FirstOrDefaultAsync(
+        var now = _timeProvider.GetUtcNow();
+        var challenge = await _db.IdentityMultiFactorChallenges.FirstOrDefaultAsync(
             candidate => candidate.TransactionTokenHash == HashTransactionToken(transactionToken),
             cancellationToken).ConfigureAwait(false);
         if (challenge == null || challenge.UsedAtUtc.HasValue || challenge.SupersededAtUtc.HasValue) return CoreMultiFactorChallengeIssueResult.Unavailable();
@@ -452,7 +452,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             return new(CoreMultiFactorChallengeIssueStatus.Throttled, transactionToken, challenge.MethodKind, null, null, challenge.DeliveryAddressHint, AsUtcOffset(challenge.ExpiresAtUtc), nextSendAt, new[] { challenge.MethodKind });
         }
 
-        var user = await db.IdentityUsers.FirstOrDefaultAsync(
+        var user = await _db.IdentityUsers.FirstOrDefaultAsync(
             candidate => candidate.UserUid == challenge.UserUid && candidate.IsActive,
             cancellationToken).ConfigureAwait(false);
         if (user == null) return CoreMultiFactorChallengeIssueResult.Unavailable();
@@ -464,7 +464,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         IdentityMultiFactorMethodEntity? method = null;
         if (challenge.MethodUid.HasValue)
         {
-            method = await db.IdentityMultiFactorMethods.FirstOrDefaultAsync(candidate => candidate.MethodUid == challenge.MethodUid && candidate.DisabledAtUtc == null, cancellationToken).ConfigureAwait(false);
+            method = await _db.IdentityMultiFactorMethods.FirstOrDefaultAsync(candidate => candidate.MethodUid == challenge.MethodUid && candidate.DisabledAtUtc == null, cancellationToken).ConfigureAwait(false);
         }
         // The address is read fresh from the user or method row, so a changed email or number is
         // used for the resend, and a method disabled since the issue leaves nothing to send.
@@ -478,7 +478,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         challenge.LastSentAtUtc = now.UtcDateTime;
         challenge.ConcurrencyToken = Guid.NewGuid();
         AddAudit(user, challenge.TenantUid, challenge.ProductCode, "auth.mfa.challenge_resent", new { Method = challenge.MethodKind, SendCount = challenge.SendCount }, now);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return new(CoreMultiFactorChallengeIssueStatus.Issued, transactionToken, challenge.MethodKind, replacementCode, deliveryAddress, challenge.DeliveryAddressHint, AsUtcOffset(challenge.ExpiresAtUtc), null, new[] { challenge.MethodKind }, user.UserUid, challenge.TenantUid, challenge.ProductCode, challenge.ApplicationId);
     }
 
@@ -488,7 +488,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     /// </summary>
     public async Task<IReadOnlyList<IdentityMultiFactorMethodEntity>> ListMethodsAsync(Guid userUid, CancellationToken cancellationToken = default)
     {
-        return await db.IdentityMultiFactorMethods
+        return await _db.IdentityMultiFactorMethods
             .AsNoTracking()
             .Where(method => method.UserUid == userUid && method.DisabledAtUtc == null)
             .OrderBy(method => method.CreatedAtUtc)
@@ -511,13 +511,13 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             throw new InvalidOperationException("Authenticator enrollment is not available.");
         }
 
-        var now = clock.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // Earlier unfinished enrollments are deleted, so after this save at most one pending
         // authenticator row remains for the user.
-        var oldUnverified = await db.IdentityMultiFactorMethods.Where(
+        var oldUnverified = await _db.IdentityMultiFactorMethods.Where(
             method => method.UserUid == user.UserUid && method.MethodKind == "totp" && method.IsVerified == false)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
-        db.IdentityMultiFactorMethods.RemoveRange(oldUnverified);
+        _db.IdentityMultiFactorMethods.RemoveRange(oldUnverified);
 
         // 20 random bytes give a 160-bit secret, shown as 32 Base32 characters.
         var secret = RandomNumberGenerator.GetBytes(20);
@@ -536,9 +536,9 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             UpdatedAtUtc = now.UtcDateTime,
             ConcurrencyToken = Guid.NewGuid()
         };
-        db.IdentityMultiFactorMethods.Add(method);
+        _db.IdentityMultiFactorMethods.Add(method);
         AddAudit(user, tenantUid, "Core", "auth.mfa.totp_enrollment_started", new { MethodUid = method.MethodUid }, now);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
 
         // The issuer falls back to "Core", and the account falls back to the user id when there is
         // no email. The label is escaped as a whole, colon included.
@@ -554,14 +554,14 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     public async Task<bool> CompleteTotpEnrollmentAsync(IdentityUserEntity user, Guid methodUid, string code, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(user);
-        var method = await db.IdentityMultiFactorMethods.FirstOrDefaultAsync(
+        var method = await _db.IdentityMultiFactorMethods.FirstOrDefaultAsync(
             candidate => candidate.MethodUid == methodUid && candidate.UserUid == user.UserUid && candidate.MethodKind == "totp" && candidate.DisabledAtUtc == null,
             cancellationToken).ConfigureAwait(false);
         if (method?.ProtectedSecret == null) return false;
         var normalized = NormalizeCode(code, "totp");
         var secret = Base32Encoding.ToBytes(_totpSecretProtector.Unprotect(method.ProtectedSecret));
         var totp = new Totp(secret, step: 30, mode: OtpHashMode.Sha1, totpSize: 6);
-        var now = clock.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // Uses the same one-step window as sign-in. timeStep receives the step that matched.
         if (!totp.VerifyTotp(now.UtcDateTime, normalized, out long timeStep, new VerificationWindow(1, 1))) return false;
 
@@ -573,7 +573,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
         method.LastAcceptedTimeStep = timeStep;
         method.ConcurrencyToken = Guid.NewGuid();
         AddAudit(user, method.TenantUid, "Core", "auth.mfa.totp_enrollment_completed", new { MethodUid = methodUid }, now);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return true;
     }
 
@@ -590,10 +590,10 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             throw new InvalidOperationException("Recovery codes are not available.");
         }
 
-        var now = clock.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         // The query filters on user only, so unused codes in every tenant of this user are
         // revoked, not just those in tenantUid.
-        var existing = await db.IdentityRecoveryCodes.Where(
+        var existing = await _db.IdentityRecoveryCodes.Where(
             code => code.UserUid == user.UserUid && code.UsedAtUtc == null && code.RevokedAtUtc == null)
             .ToListAsync(cancellationToken).ConfigureAwait(false);
         foreach (var code in existing)
@@ -613,7 +613,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             var base32 = Base32Encoding.ToString(bytes);
             var plain = base32.Insert(8, "-");
             plainCodes.Add(plain);
-            db.IdentityRecoveryCodes.Add(new IdentityRecoveryCodeEntity
+            _db.IdentityRecoveryCodes.Add(new IdentityRecoveryCodeEntity
             {
                 RecoveryCodeUid = Guid.CreateVersion7(),
                 UserUid = user.UserUid,
@@ -624,7 +624,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
             });
         }
         AddAudit(user, tenantUid, "Core", "auth.mfa.recovery_codes_regenerated", new { Count = count }, now);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return plainCodes;
     }
 
@@ -635,24 +635,24 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     public async Task<bool> DisableMethodAsync(IdentityUserEntity user, Guid methodUid, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(user);
-        var method = await db.IdentityMultiFactorMethods.FirstOrDefaultAsync(
+        var method = await _db.IdentityMultiFactorMethods.FirstOrDefaultAsync(
             candidate => candidate.MethodUid == methodUid && candidate.UserUid == user.UserUid,
             cancellationToken).ConfigureAwait(false);
         if (method == null || method.DisabledAtUtc.HasValue) return false;
-        var now = clock.GetUtcNow();
+        var now = _timeProvider.GetUtcNow();
         method.IsEnabled = false;
         method.DisabledAtUtc = now.UtcDateTime;
         method.UpdatedAtUtc = now.UtcDateTime;
         method.ConcurrencyToken = Guid.NewGuid();
         AddAudit(user, method.TenantUid, "Core", "auth.mfa.method_disabled", new { MethodUid = methodUid, method.MethodKind }, now);
-        await db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
+        await _db.SaveChangesAsync(cancellationToken).ConfigureAwait(false);
         return true;
     }
 
     private CoreMultiFactorOptions GetValidatedOptions(bool requirePasswordChallenge = true)
     {
         // The section is read again on every call. A missing section yields default options.
-        var options = configuration.GetSection("Authentication:MultiFactor").Get<CoreMultiFactorOptions>() ?? new();
+        var options = _configuration.GetSection("Authentication:MultiFactor").Get<CoreMultiFactorOptions>() ?? new();
         if (requirePasswordChallenge && (!options.Enabled || !options.RequireForPassword))
         {
             throw new InvalidOperationException("Password second-factor challenges are not enabled.");
@@ -673,7 +673,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     /// </summary>
     private string HashLowEntropySecret(Guid userUid, Guid tenantUid, string purpose, string method, string code)
     {
-        var options = configuration.GetSection("Authentication:MultiFactor").Get<CoreMultiFactorOptions>() ?? new();
+        var options = _configuration.GetSection("Authentication:MultiFactor").Get<CoreMultiFactorOptions>() ?? new();
         var payload = Encoding.UTF8.GetBytes($"{tenantUid:N}:{userUid:N}:{purpose}:{method}:{code}");
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ResolveHmacKey(options)));
         return Convert.ToHexString(hmac.ComputeHash(payload));
@@ -683,7 +683,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     {
         // The first non-null value wins, in the order shown. Switching which key applies
         // invalidates existing hashes, just as changing its value does.
-        return options.CodeHmacKey ?? configuration["Authentication:JwtBearer:SecretKey"] ?? configuration["Jwt:Key"] ?? string.Empty;
+        return options.CodeHmacKey ?? _configuration["Authentication:JwtBearer:SecretKey"] ?? _configuration["Jwt:Key"] ?? string.Empty;
     }
 
     /// <summary>
@@ -739,7 +739,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     /// </summary>
     private void AddAudit(IdentityUserEntity user, Guid tenantUid, string? productCode, string eventType, object payload, DateTimeOffset now)
     {
-        db.CoreEvents.Add(new CoreEventEntity
+        _db.CoreEvents.Add(new CoreEventEntity
         {
             EventUid = Guid.CreateVersion7(),
             TenantUid = tenantUid,
