@@ -48,7 +48,7 @@ public static class AuthenticationServiceCollectionExtensions
     {
         ArgumentNullException.ThrowIfNull(configuration);
 
-        var configured = configuration.GetSection("Authentication:Passkeys").Get<CorePasskeyOptions>()
+        var configured = configuration.GetSection(CorePasskeyOptions.SectionName).Get<CorePasskeyOptions>()
             ?? new CorePasskeyOptions();
         configured.RelyingPartyId = NormalizeRelyingPartyId(configured.RelyingPartyId);
         configured.AllowedOrigins = configured.AllowedOrigins

@@ -26,7 +26,7 @@ internal sealed class ConfigurationCoreMultiFactorPolicy : ICoreMultiFactorPolic
         CancellationToken cancellationToken = default)
     {
         CoreMultiFactorOptions options = _configuration
-            .GetSection("Authentication:MultiFactor")
+            .GetSection(CoreMultiFactorOptions.SectionName)
             .Get<CoreMultiFactorOptions>()
             ?? new CoreMultiFactorOptions();
 

@@ -652,7 +652,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     private CoreMultiFactorOptions GetValidatedOptions(bool requirePasswordChallenge = true)
     {
         // The section is read again on every call. A missing section yields default options.
-        var options = _configuration.GetSection("Authentication:MultiFactor").Get<CoreMultiFactorOptions>() ?? new();
+        var options = _configuration.GetSection(CoreMultiFactorOptions.SectionName).Get<CoreMultiFactorOptions>() ?? new();
         if (requirePasswordChallenge && (!options.Enabled || !options.RequireForPassword))
         {
             throw new InvalidOperationException("Password second-factor challenges are not enabled.");
@@ -673,7 +673,7 @@ public sealed class CoreMultiFactorService : ICoreMultiFactorService
     /// </summary>
     private string HashLowEntropySecret(Guid userUid, Guid tenantUid, string purpose, string method, string code)
     {
-        var options = _configuration.GetSection("Authentication:MultiFactor").Get<CoreMultiFactorOptions>() ?? new();
+        var options = _configuration.GetSection(CoreMultiFactorOptions.SectionName).Get<CoreMultiFactorOptions>() ?? new();
         var payload = Encoding.UTF8.GetBytes($"{tenantUid:N}:{userUid:N}:{purpose}:{method}:{code}");
         using var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(ResolveHmacKey(options)));
         return Convert.ToHexString(hmac.ComputeHash(payload));
