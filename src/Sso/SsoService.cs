@@ -239,7 +239,7 @@ public class SsoService : ISsoService
             return new SsoAuthenticationResult
             {
                 Success = true,
-                UserUid = global::Core.Primitives.Uuid7.From(user.UserUid).ToString(),
+                UserUid = Uuid7.From(user.UserUid).ToString(),
                 TenantUid = tenantId.ToString(),
                 UserInfo = userInfo
             };
@@ -329,7 +329,7 @@ public class SsoService : ISsoService
 
         return new TenantSsoConfiguration
         {
-            TenantUid = global::Core.Primitives.Uuid7.From(tenantId.ToGuid()).ToString(),
+            TenantUid = tenantId.ToString(),
             Provider = config.Provider,
             IsEnabled = config.IsEnabled,
             AllowedUserTypes = config.AllowedUserTypes,
