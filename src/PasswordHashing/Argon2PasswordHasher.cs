@@ -19,27 +19,20 @@ public class Argon2PasswordHasher : IPasswordHasher
             throw new ArgumentException("Password cannot be null or empty", nameof(password));
         }
 
-        try
-        {
-            // Parameters aligned with OWASP recommendations:
-            // - Type: Argon2id (hybrid of Argon2i and Argon2d)
-            // - TimeCost (iterations): 3
-            // - MemoryCost: 65536 KB (64 MB)
-            // - Parallelism: 1
-            // - HashLength: 32 bytes
-            return Argon2.Hash(
-                password: password,
-                timeCost: 3,
-                memoryCost: 65536,
-                parallelism: 1,
-                type: Argon2Type.HybridAddressing,
-                hashLength: 32
-            );
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        // Parameters aligned with OWASP recommendations:
+        // - Type: Argon2id (hybrid of Argon2i and Argon2d)
+        // - TimeCost (iterations): 3
+        // - MemoryCost: 65536 KB (64 MB)
+        // - Parallelism: 1
+        // - HashLength: 32 bytes
+        return Argon2.Hash(
+            password: password,
+            timeCost: 3,
+            memoryCost: 65536,
+            parallelism: 1,
+            type: Argon2Type.HybridAddressing,
+            hashLength: 32
+        );
     }
 
     public bool VerifyPassword(string password, string passwordHash)
